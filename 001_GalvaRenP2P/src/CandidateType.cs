@@ -1,0 +1,10 @@
+namespace GalvaRen.P2P;
+
+public enum CandidateType
+{
+    Host = 1,
+    ServerReflexive = 2,
+    PeerReflexive = 3,
+    UPnP = 4,
+    Relay = 5
+}

@@ -1,0 +1,5 @@
+namespace GalvaRen.P2P;
+
+public class Class1
+{
+}

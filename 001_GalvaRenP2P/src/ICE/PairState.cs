@@ -1,0 +1,10 @@
+namespace GalvaRen.P2P.ICE;
+
+public enum PairState
+{
+    Frozen,
+    Waiting,
+    InProgress,
+    Succeeded,
+    Failed
+}

@@ -1,0 +1,5 @@
+namespace GalvaRen.Protocol;
+
+public class Class1
+{
+}

@@ -1,0 +1,13 @@
+namespace GalvaRen.Protocol.Enums;
+
+public enum ConnectionStrategy
+{
+    None,
+    PrimaryPair,
+    RoleSwap,
+    ProbeA,
+    ProbeB,
+    AlternatePairs,
+    StunRediscovery,
+    RelayFallback,
+}

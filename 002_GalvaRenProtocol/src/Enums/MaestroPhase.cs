@@ -1,0 +1,12 @@
+namespace GalvaRen.Protocol.Enums;
+
+public enum MaestroPhase
+{
+    Idle,
+    Gathering,
+    CheckLan,
+    CheckStun,
+    CheckRelay,
+    Connected,
+    Failed
+}

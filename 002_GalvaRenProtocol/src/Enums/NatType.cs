@@ -1,0 +1,12 @@
+namespace GalvaRen.Protocol.Enums;
+
+public enum NatType
+{
+    Unknown,
+    OpenInternet,
+    FullCone,
+    RestrictedCone,
+    PortRestrictedCone,
+    Symmetric,
+    SymmetricUdpFirewall,
+}
