@@ -643,7 +643,7 @@ public class IceAgent : IDisposable
                         var activePhasePairs = allPairs.Where(p =>
                         {
                             bool isLan = p.Local.Type == CandidateType.Host && p.Remote.Type == CandidateType.Host;
-                            if (CurrentPhase == IceTestPhase.LAN && !isLan)
+                            if (CurrentPhase == IceTestPhase.LanOnly && !isLan)
                             {
                                 return false;
                             }
