@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace GalvaRen.P2P;
@@ -65,11 +66,12 @@ public class StunClient
 
                 await udp.SendAsync(request, request.Length, server.Host, server.Port);
 
-                var recvTask = udp.ReceiveAsync();
-                var timeoutTask = Task.Delay(1500);
-                var completed = await Task.WhenAny(recvTask, timeoutTask);
+                // The timeout cancels the receive, so that no abandoned receive takes the next server's reply.
+                using var timeoutCts = new CancellationTokenSource(1500);
+                var recvTask = udp.ReceiveAsync(timeoutCts.Token).AsTask();
+                await ((Task)recvTask).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
-                if (completed == recvTask)
+                if (recvTask.IsCompletedSuccessfully)
                 {
                     var result = await recvTask;
                     byte[] response = result.Buffer;

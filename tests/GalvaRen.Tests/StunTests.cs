@@ -54,6 +54,11 @@ public class StunClientTests
         var local = (IPEndPoint)udp.Client.LocalEndPoint!;
 
         Assert.Equal(local, await StunClient.GetPublicIpAsync(udp, "10.0.0.1", local.Port));
+
+        // A first server that never answers: the next server's reply still reaches the lookup.
+        using var silent = LocalSocket();
+        StunClient.StunServers[0] = ("127.0.0.1", ((IPEndPoint)silent.Client.LocalEndPoint!).Port);
+        Assert.Equal(local, await StunClient.GetPublicIpAsync(udp, "10.0.0.1", local.Port));
     }
 
     [Fact]
