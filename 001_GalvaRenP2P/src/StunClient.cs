@@ -108,7 +108,7 @@ public class StunClient
                                 return new IPEndPoint(new IPAddress(ip), port);
                             }
                             
-                            offset += 4 + attrLength;
+                            offset += 4 + attrLength + (4 - attrLength % 4) % 4; // values are padded to 4 bytes
                         }
                     }
                 }

@@ -59,6 +59,17 @@ public class StunClientTests
         using var silent = LocalSocket();
         StunClient.StunServers[0] = ("127.0.0.1", ((IPEndPoint)silent.Client.LocalEndPoint!).Port);
         Assert.Equal(local, await StunClient.GetPublicIpAsync(udp, "10.0.0.1", local.Port));
+
+        // A server whose answer puts a SOFTWARE attribute of odd length, padded, before XOR-MAPPED-ADDRESS.
+        using var server = LocalSocket();
+        Array.Fill(StunClient.StunServers, ("127.0.0.1", ((IPEndPoint)server.Client.LocalEndPoint!).Port));
+        var lookup = StunClient.GetPublicIpAsync(udp, "10.0.0.1", local.Port);
+        var query = await server.ReceiveAsync();
+        var answer = new StunMessage(StunMessage.BindingResponse, query.Buffer[8..20]);
+        answer.Attributes[StunAttributeType.Software] = "test vector"u8.ToArray();
+        answer.AddXorMappedAddress(query.RemoteEndPoint.Address, query.RemoteEndPoint.Port);
+        await server.SendAsync(answer.Serialize(), query.RemoteEndPoint);
+        Assert.Equal(local, await lookup);
     }
 
     [Fact]
