@@ -233,7 +233,7 @@ public class IceAgent : IDisposable
         {
             // Allow inbound Binding Requests to be processed even if _cts was canceled,
             // to handle end-to-end packet loss on the passive / controlled side.
-            if (State == PairState.Succeeded && msg.MessageType == 1)
+            if (State == PairState.Succeeded && msg.MessageType == StunMessage.BindingRequest)
             {
                 HandlePostConnectBindingRequest(msg, sender);
                 return;
@@ -241,8 +241,8 @@ public class IceAgent : IDisposable
 
             string typeStr = msg.MessageType switch
             {
-                1 => "Request",
-                257 => "Response",
+                StunMessage.BindingRequest => "Request",
+                StunMessage.BindingResponse => "Response",
                 _ => "Unknown"
             };
 
@@ -253,14 +253,12 @@ public class IceAgent : IDisposable
         string txIdHex = BitConverter.ToString(msg.TransactionId).Replace("-", "");
         string typeText = msg.MessageType switch
         {
-            1 => "Request",
-            257 => "Response",
+            StunMessage.BindingRequest => "Request",
+            StunMessage.BindingResponse => "Response",
             _ => "Unknown"
         };
 
-        string detectedPeerId = PeerId;
-
-        Log($"[PEER-STUN-RX] ManagerGen={Generation} DetectedPeerId={detectedPeerId} Remote={sender} Type={typeText} TxId={txIdHex}");
+        Log($"[PEER-STUN-RX] ManagerGen={Generation} DetectedPeerId={PeerId} Remote={sender} Type={typeText} TxId={txIdHex}");
 
         if (_firstRxUtc == DateTime.MinValue)
         {
@@ -270,7 +268,7 @@ public class IceAgent : IDisposable
             Log($"[ICE-PUNCH] FirstRxUtc={_firstRxUtc:O} Type={typeText} DeltaFromFirstTx={delayFromFirstTx:F0}ms DeltaFromCheckStart={deltaFromCheckStart:F0}ms Remote={sender}");
         }
 
-        if (msg.MessageType == 257 && _firstResponseUtc == DateTime.MinValue)
+        if (msg.MessageType == StunMessage.BindingResponse && _firstResponseUtc == DateTime.MinValue)
         {
             _firstResponseUtc = DateTime.UtcNow;
             double rtt = _firstTxUtc != DateTime.MinValue ? (_firstResponseUtc - _firstTxUtc).TotalMilliseconds : -1;
@@ -278,11 +276,11 @@ public class IceAgent : IDisposable
         }
 
 
-        if (msg.MessageType == 1) // Binding Request
+        if (msg.MessageType == StunMessage.BindingRequest)
         {
             HandleBindingRequest(msg, sender);
         }
-        else if (msg.MessageType == 257) // Binding Success Response
+        else if (msg.MessageType == StunMessage.BindingResponse) // Binding Success Response
         {
             HandleBindingResponse(msg, sender);
         }
@@ -377,7 +375,7 @@ public class IceAgent : IDisposable
 
     private void SendBindingResponse(StunMessage req, IPEndPoint sender)
     {
-        var res = new StunMessage(257, req.TransactionId);
+        var res = new StunMessage(StunMessage.BindingResponse, req.TransactionId);
 
         // Add Xor-Mapped Address containing the sender's public IP:Port
         res.AddXorMappedAddress(sender.Address, sender.Port);
@@ -502,7 +500,7 @@ public class IceAgent : IDisposable
                 Endpoint = (IPEndPoint)SharedSocket.Client.LocalEndPoint!
             };
 
-            var dynamicPair = new IceCandidatePair
+            pair = new IceCandidatePair
             {
                 Local = localSource,
                 Remote = prCandidate,
@@ -510,8 +508,7 @@ public class IceAgent : IDisposable
                 Nominated = false
             };
 
-            Checklist.AddPair(dynamicPair);
-            pair = dynamicPair;
+            Checklist.AddPair(pair);
         }
 
         long rttMs = (long)(DateTime.UtcNow - tx.SentTime).TotalMilliseconds;
@@ -711,14 +708,14 @@ public class IceAgent : IDisposable
 
         while (!added)
         {
-            byte[] txIdRanHex = new byte[12];
-            RandomNumberGenerator.Fill(txIdRanHex);
+            byte[] transactionId = new byte[12];
+            RandomNumberGenerator.Fill(transactionId);
             if (_ownIpBytes.Length == 4)
             {
-                txIdRanHex[0] = _ownIpBytes[0];
-                txIdRanHex[1] = _ownIpBytes[1];
-                txIdRanHex[2] = _ownIpBytes[2];
-                txIdRanHex[3] = _ownIpBytes[3];
+                transactionId[0] = _ownIpBytes[0];
+                transactionId[1] = _ownIpBytes[1];
+                transactionId[2] = _ownIpBytes[2];
+                transactionId[3] = _ownIpBytes[3];
             }
 
             if (IPAddress.TryParse(PeerId, out var peerIpAddr))
@@ -726,14 +723,14 @@ public class IceAgent : IDisposable
                 byte[] peerIpBytes = peerIpAddr.GetAddressBytes();
                 if (peerIpBytes.Length == 4)
                 {
-                    txIdRanHex[4] = peerIpBytes[0];
-                    txIdRanHex[5] = peerIpBytes[1];
-                    txIdRanHex[6] = peerIpBytes[2];
-                    txIdRanHex[7] = peerIpBytes[3];
+                    transactionId[4] = peerIpBytes[0];
+                    transactionId[5] = peerIpBytes[1];
+                    transactionId[6] = peerIpBytes[2];
+                    transactionId[7] = peerIpBytes[3];
                 }
             }
 
-            req = new StunMessage(1, txIdRanHex);
+            req = new StunMessage(StunMessage.BindingRequest, transactionId);
 
             // Add ICE username: peer id and generation
             req.AddUsername($"{PeerId}:{Generation}");
