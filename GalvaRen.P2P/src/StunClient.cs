@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
+using GalvaRen.P2P.ICE;
 
 namespace GalvaRen.P2P;
 
@@ -83,13 +84,13 @@ public class StunClient
 
                         while (offset < 20 + messageLength && offset + 4 <= response.Length)
                         {
-                            int attrType = (response[offset] << 8) | response[offset + 1];
+                            var attrType = (StunAttributeType)((response[offset] << 8) | response[offset + 1]);
                             int attrLength = (response[offset + 2] << 8) | response[offset + 3];
 
-                            if (attrType == 0x0020 || attrType == 0x0001) // XOR-MAPPED-ADDRESS or MAPPED-ADDRESS
+                            if (attrType == StunAttributeType.XorMappedAddress || attrType == StunAttributeType.MappedAddress)
                             {
                                 int port = (response[offset + 6] << 8) | response[offset + 7];
-                                if (attrType == 0x0020)
+                                if (attrType == StunAttributeType.XorMappedAddress)
                                 {
                                     port ^= 0x2112;
                                 }
@@ -97,7 +98,7 @@ public class StunClient
                                 byte[] ip = new byte[4];
                                 Array.Copy(response, offset + 8, ip, 0, 4);
 
-                                if (attrType == 0x0020)
+                                if (attrType == StunAttributeType.XorMappedAddress)
                                 {
                                     ip[0] ^= 0x21;
                                     ip[1] ^= 0x12;
